@@ -41,7 +41,7 @@ namespace norvaDex
                         // log4net.config is read from the executable's folder rather than the
                         // working directory, which for a Windows service is not the install
                         // folder.
-                        logging.AddLog4Net(Path.GetDirectoryName(Environment.ProcessPath) + @"\log4net.config");
+                        logging.AddLog4Net(Path.Combine(Path.GetDirectoryName(Environment.ProcessPath), "log4net.config"));
                     }
                     )
                 .ConfigureServices((context, services) =>
@@ -49,7 +49,7 @@ namespace norvaDex
                     // The configuration is parsed once and shared by every service as a singleton.
                     services.AddSingleton(config);
                     services.AddTransient<ICollector, Collector.Collector>();
-                    services.AddTransient<IProcessFileActivityProvider, ProcessFileActivityProvider>();
+                    services.AddSingleton<IProcessFileActivityProvider, ProcessFileActivityProvider>();
                     services.AddTransient<IDisksStateProvider, DisksStateProvider>();
                     services.AddTransient<ISummaryWriter, SummaryWriter>();
                     services.AddTransient<IProcessFileActivityFilterer, ProcessFileActivityFilterer>();
