@@ -28,24 +28,22 @@ namespace Microsoft.Diagnostics.Tracing.Parsers
         /// </summary>
         internal void Raise(string line)
         {
-            string[] Fields(int count) => line.Trim().Split((char[]?)null, count, StringSplitOptions.RemoveEmptyEntries);
-            var fields = Fields(6);
+            var kind = line.Trim().Split((char[]?)null, 2, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
+            var fields = line.Trim().Split((char[]?)null, kind is "FileIOFileRundown" or "FileIOFSControl" ? 3 : 6, StringSplitOptions.RemoveEmptyEntries);
             string Field(int index) => fields.ElementAtOrDefault(index) ?? string.Empty;
-            switch (Field(0))
+            switch (kind)
             {
                 case "FileIOFileRundown":
-                    fields = Fields(3);
-                    FileIOFileRundown?.Invoke(new FileIONameTraceData { FileKey = ulong.Parse(Field(1)), FileName = Field(2), TimeStamp = DateTime.Now });
+                    FileIOFileRundown?.Invoke(new FileIONameTraceData { FileKey = ulong.Parse(Field(1)), FileName = Field(2) });
                     break;
                 case "FileIOFSControl":
-                    fields = Fields(3);
-                    FileIOFSControl?.Invoke(new FileIOInfoTraceData { FileKey = ulong.Parse(Field(1)), FileName = Field(2), TimeStamp = DateTime.Now });
+                    FileIOFSControl?.Invoke(new FileIOInfoTraceData { FileKey = ulong.Parse(Field(1)), FileName = Field(2) });
                     break;
                 case "DiskIOWrite":
-                    DiskIOWrite?.Invoke(new DiskIOTraceData { ProcessID = int.Parse(Field(1)), ProcessName = Field(2), FileKey = ulong.Parse(Field(3)), TransferSize = int.Parse(Field(4)), FileName = Field(5), TimeStamp = DateTime.Now });
+                    DiskIOWrite?.Invoke(new DiskIOTraceData { ProcessID = int.Parse(Field(1)), ProcessName = Field(2), FileKey = ulong.Parse(Field(3)), TransferSize = int.Parse(Field(4)), FileName = Field(5) });
                     break;
                 case "FileIOWrite":
-                    FileIOWrite?.Invoke(new FileIOReadWriteTraceData { ProcessID = int.Parse(Field(1)), ProcessName = Field(2), FileKey = ulong.Parse(Field(3)), IoSize = int.Parse(Field(4)), FileName = Field(5), TimeStamp = DateTime.Now });
+                    FileIOWrite?.Invoke(new FileIOReadWriteTraceData { ProcessID = int.Parse(Field(1)), ProcessName = Field(2), FileKey = ulong.Parse(Field(3)), IoSize = int.Parse(Field(4)), FileName = Field(5) });
                     break;
             }
         }
@@ -56,27 +54,19 @@ namespace Microsoft.Diagnostics.Tracing.Parsers.Kernel
 {
     public class FileIONameTraceData : TraceEvent
     {
-        public ulong FileKey { get; init; }
-        public string FileName { get; init; } = string.Empty;
     }
 
     public class FileIOInfoTraceData : TraceEvent
     {
-        public ulong FileKey { get; init; }
-        public string FileName { get; init; } = string.Empty;
     }
 
     public class DiskIOTraceData : TraceEvent
     {
-        public ulong FileKey { get; init; }
-        public string FileName { get; init; } = string.Empty;
         public int TransferSize { get; init; }
     }
 
     public class FileIOReadWriteTraceData : TraceEvent
     {
-        public ulong FileKey { get; init; }
-        public string FileName { get; init; } = string.Empty;
         public int IoSize { get; init; }
     }
 }

@@ -49,11 +49,16 @@ namespace Microsoft.Diagnostics.Tracing
         internal void StopProcessing() => _stopped.Set();
     }
 
+    /// <summary>
+    /// The fields that Collector reads of the kernel events; the time stamp is when it is raised.
+    /// </summary>
     public abstract class TraceEvent
     {
         public int ProcessID { get; init; }
         public string ProcessName { get; init; } = string.Empty;
-        public DateTime TimeStamp { get; init; }
+        public DateTime TimeStamp { get; } = DateTime.Now;
+        public ulong FileKey { get; init; }
+        public string FileName { get; init; } = string.Empty;
     }
 }
 
