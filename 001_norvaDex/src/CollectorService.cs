@@ -41,9 +41,8 @@ namespace norvaDex
 
                 _logger.LogInformation($"Start collecting info for the next {_config.IntervalMin} min. Next summary will be created at:" +
                     $"{DateTime.Now.AddMinutes(_config.IntervalMin)}");
-                // The delay takes no token, so a stop request is only seen at the top of the loop
-                // after the full interval has passed.
-                await Task.Delay(_config.IntervalMin * 60 * 1000);
+                // A stop request ends the wait at once and with it the loop, without a summary.
+                await Task.Delay(_config.IntervalMin * 60 * 1000, cancellationToken);
                 if (_processFileActivityProvider != null)
                 {
                     var result = _processFileActivityProvider.GetProcessFileActivities();

@@ -4,8 +4,8 @@ using System.Management;
 using System.Text.RegularExpressions;
 
 /// <summary>
-/// Result record for one volume; only volumes resolved to a virtual-disk image are ever stored, so
-/// Vhdx is non-null in every returned entry.
+/// Result record for one volume; only volumes with a mount path or resolved to a virtual-disk image
+/// are stored, so Paths holds a path or Vhdx is non-null in every returned entry.
 /// </summary>
 public class VolumeInfo
 {
@@ -62,9 +62,9 @@ public class VolumePathHelper
         int nFileSystemNameSize);
 
     /// <summary>
-    /// Enumerates all volumes and returns those with no mount path that can be matched to a disk
-    /// image, keyed by volume GUID path with trailing backslash. Returns an empty map if
-    /// enumeration cannot start.
+    /// Enumerates all volumes and returns those with a mount path, and those with none that can be
+    /// matched to a disk image, keyed by volume GUID path with trailing backslash. Returns an empty
+    /// map if enumeration cannot start.
     /// </summary>
     [SupportedOSPlatform("windows")]
     public static Dictionary<string, VolumeInfo> GetVolumeInformation()
@@ -122,18 +122,18 @@ public class VolumePathHelper
                 string vhdx = null;
 
                 // Only volumes with no drive letter or mount folder are matched against disk
-                // images; mounted volumes are left out of the result.
+                // images; mounted volumes are kept with their paths.
                 if (volumePaths == null || volumePaths.Count == 0)
                 {
                     // No volume path so it's VHD volume. 
                     // WMI is very inconsistent, so it's look up in DiskMetaInfo and in PartitionMetaInfo to find out the vhdx.
                     if (!isWmiQueryExecuted)
                     {
-                        var diskMetrics = new ManagementObjectSearcher(@"ROOT\Microsoft\Windows\Storage",
+                        using var diskMetrics = new ManagementObjectSearcher(@"ROOT\Microsoft\Windows\Storage",
                             "SELECT Number,Location FROM MSFT_Disk");
                         // Hidden partitions and partitions of the excluded GPT type are not
                         // considered.
-                        var partitionMetrics = new ManagementObjectSearcher(@"ROOT\Microsoft\Windows\Storage",
+                        using var partitionMetrics = new ManagementObjectSearcher(@"ROOT\Microsoft\Windows\Storage",
                             "SELECT DiskNumber,GUID FROM MSFT_Partition WHERE IsHidden = False AND GptType != '{e3c9e316-0b5c-4db8-817d-f92df00215ae}'");
 
                         diskMetaInfoCollection = diskMetrics.Get();
@@ -180,7 +180,7 @@ public class VolumePathHelper
                     }
                 }
 
-                if (vhdx != null)
+                if (vhdx != null || volumePaths?.Count > 0)
                 {
                     volumeNames[volumeName] = new VolumeInfo
                     {
@@ -196,6 +196,8 @@ public class VolumePathHelper
 
         // Runs after the loop ends, whether FindNextVolumeW ran out of volumes or failed.
         FindVolumeClose(handle);
+        diskMetaInfoCollection?.Dispose();
+        partitionMetaInfoCollection?.Dispose();
 
         return volumeNames;
     }

@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Logging.Abstractions;
 using norvaDex.Collector;
 using norvaDex.Collector.Data;
+using System.Runtime.InteropServices;
 using Xunit;
 
 namespace norvaDex.Tests
@@ -12,6 +13,11 @@ namespace norvaDex.Tests
     public class KernelTraceTests
     {
         private const string LastEventHandled = "Kernel_FileIOFSControl FileKey:99";
+
+        // The kernel32 stand-in reads the process environment, which Environment.SetEnvironmentVariable
+        // doesn't change here.
+        [DllImport("libc")]
+        private static extern int setenv(string name, string value, int overwrite);
 
         private static void UseEvents(params string[] lines)
         {
@@ -62,13 +68,37 @@ namespace norvaDex.Tests
         }
 
         [Fact]
+        public void RestartedCollectorKeepsItsNewSession()
+        {
+            UseEvents(@"DiskIOWrite 1200 app.exe 7 1000 C:\a.txt");
+            var logger = new ListLogger<Collector.Collector>();
+            // The old listener ends after the new session has been opened.
+            logger.OnLog = message => Thread.Sleep(message == "Stopping ETW session." ? 2500 : 0);
+            var collector = new Collector.Collector(new ProcessFileActivityFilterer(), logger);
+            var config = new CollectorConfig { CleanHistoryAfterEachRequest = true };
+            collector.Start(config);
+            logger.WaitFor(LastEventHandled);
+
+            collector.Start(config);
+            Thread.Sleep(1000);
+            var details = collector.GetDetails().ToList();
+            collector.Stop();
+
+            var detail = Assert.Single(details);
+            Assert.Equal(("app.exe", 1000m), (detail.ProcessName, detail.TransferSize));
+        }
+
+        [Fact]
         public async Task ServiceSummaryListsTheEventFileWritesLargestFirst()
         {
             UseEvents(
                 @"FileIOFileRundown 42 C:\Users\ann\big file.bin",
-                @"DiskIOWrite 1300 sync.exe 7 2097152 C:\Data\sync.db",
+                @"DiskIOWrite 1300 sync.exe 7 2097152 \Device\HarddiskVolume3\Data\sync.db",
                 @"DiskIOWrite 1200 app.exe 42 2097152",
                 @"DiskIOWrite 1200 app.exe 42 1048576");
+            var volumes = Path.GetTempFileName();
+            File.WriteAllText(volumes, @"\\?\Volume{1}\ \Device\HarddiskVolume3 C:\ System");
+            setenv("NORVADEX_VOLUMES", volumes, 1);
             var config = new CollectorConfig { IntervalMin = 0, CleanHistoryAfterEachRequest = true };
             var collectorLogger = new ListLogger<Collector.Collector>();
             var serviceLogger = new ListLogger<CollectorService>();

@@ -30,6 +30,7 @@ namespace norvaDex.Collector
         private Dictionary<ulong, string> _fileNames = new Dictionary<ulong, string>();
         private HashSet<ulong> _fileKeysToTrackRename = new();
         private readonly bool _profileManagementDetected;
+        private Thread _listenerThread;
 
         public Collector(IProcessFileActivityFilterer processFileActivityFilterer, ILogger<Collector> logger)
         {
@@ -46,8 +47,8 @@ namespace norvaDex.Collector
             {
                 // In clean mode all history and rename tracking are handed over and reset.
                 // Otherwise only activities newer than IntervalMin minutes are kept, and rename
-                // tracking is rebuilt from them. The index is left unchanged, so later writes can
-                // add to entries that were already returned.
+                // tracking and the index are rebuilt from them, so later writes can add to entries
+                // that were already returned, and those to a trimmed entry start a new one.
                 if (_collectorConfig.CleanHistoryAfterEachRequest)
                 {
                     var processFileActivitiesEnreached = _processFileActivities.ToArray();
@@ -62,6 +63,8 @@ namespace norvaDex.Collector
                         .Where(x => x.Timestamp > DateTime.UtcNow.AddMinutes(-1 * _collectorConfig.IntervalMin))
                         .ToList();
                     _processFileActivities = processFileActivitiesEnreached;
+                    var keptActivities = processFileActivitiesEnreached.ToHashSet(ReferenceEqualityComparer.Instance);
+                    _indexedFileActivities = _indexedFileActivities.Where(x => keptActivities.Contains(x.Value)).ToDictionary();
                     _fileKeysToTrackRename = new HashSet<ulong>(_processFileActivities.Select(x => x.FileKey).Distinct());
                     return _processFileActivities.ToArray();
                 }
@@ -75,10 +78,17 @@ namespace norvaDex.Collector
         public void Start(CollectorConfig collectorConfig)
         {
             Stop();
+            // The old listener ends before the new one starts, so its own Stop can't reach the new
+            // session or data. Stop runs again if it had not opened its session yet.
+            while (_listenerThread?.Join(100) == false)
+            {
+                Stop();
+            }
             _collectorConfig = collectorConfig;
             _logger.LogInformation("Starting collector.");
             FillFileNameByKeyDictionary();
-            new Thread(StartListeningAsync) { IsBackground = true }.Start();
+            _listenerThread = new Thread(StartListeningAsync) { IsBackground = true };
+            _listenerThread.Start();
         }
 
         private void FillFileNameByKeyDictionary()

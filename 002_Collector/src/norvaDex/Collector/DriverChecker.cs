@@ -12,7 +12,7 @@ class DriverChecker
     {
         try
         {
-            ServiceController serviceController = new ServiceController(drivername);
+            using ServiceController serviceController = new ServiceController(drivername);
             // Reading Status throws InvalidOperationException when the service does not exist.
             System.Diagnostics.Trace.WriteLine($"Driver {drivername} service status: {serviceController.Status}");
             return serviceController.StartType != ServiceStartMode.Disabled;
