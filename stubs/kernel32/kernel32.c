@@ -72,7 +72,11 @@ static void readVolumes(void)
     FILE *file = fileName != NULL ? fopen(fileName, "r") : NULL;
     char line[4 * FIELD_LENGTH];
     volumeCount = 0;
-    while (file != NULL && volumeCount < MAX_VOLUMES && fgets(line, sizeof line, file) != NULL)
+    if (file == NULL)
+    {
+        return;
+    }
+    while (volumeCount < MAX_VOLUMES && fgets(line, sizeof line, file) != NULL)
     {
         Volume *volume = &volumes[volumeCount];
         int labelStart = 0;
@@ -83,10 +87,7 @@ static void readVolumes(void)
             volumeCount++;
         }
     }
-    if (file != NULL)
-    {
-        fclose(file);
-    }
+    fclose(file);
 }
 
 int FindNextVolumeW(intptr_t handle, uint16_t *volumeName, int bufferLength)
@@ -115,26 +116,29 @@ int FindVolumeClose(intptr_t handle)
 /* The device is asked for by the volume name without its \\?\ prefix and trailing backslash. */
 int QueryDosDevice(const uint16_t *deviceName, uint16_t *targetPath, int length)
 {
-    for (int i = 0; i < volumeCount; i++)
+    uint16_t volumeName[FIELD_LENGTH + 6] = { '\\', '\\', '?', '\\' };
+    int i = 0;
+    for (; deviceName[i] != 0 && i < FIELD_LENGTH; i++)
     {
-        int nameLength = (int)strlen(volumes[i].name);
-        int deviceLength = (int)strlen(volumes[i].device);
-        char name[FIELD_LENGTH];
-        snprintf(name, sizeof name, "%.*s", nameLength > 5 ? nameLength - 5 : 0, volumes[i].name + (nameLength > 5 ? 4 : 0));
-        if (equalsWide(deviceName, name))
-        {
-            if (length < deviceLength + 2)
-            {
-                errno = ERROR_INSUFFICIENT_BUFFER;
-                return 0;
-            }
-            copyWide(targetPath, length, volumes[i].device);
-            targetPath[deviceLength + 1] = 0;
-            return deviceLength + 2;
-        }
+        volumeName[i + 4] = deviceName[i];
     }
-    errno = ERROR_FILE_NOT_FOUND;
-    return 0;
+    volumeName[i + 4] = '\\';
+    volumeName[i + 5] = 0;
+
+    Volume *volume = findVolume(volumeName);
+    if (volume == NULL)
+    {
+        return 0;
+    }
+    int deviceLength = (int)strlen(volume->device);
+    if (length < deviceLength + 2)
+    {
+        errno = ERROR_INSUFFICIENT_BUFFER;
+        return 0;
+    }
+    copyWide(targetPath, length, volume->device);
+    targetPath[deviceLength + 1] = 0;
+    return deviceLength + 2;
 }
 
 int GetVolumeInformation(const uint16_t *rootPathName, uint16_t *volumeNameBuffer, int volumeNameSize,
