@@ -88,11 +88,11 @@ namespace norvaDex
                                         {
                                             // "*" separates a name that is not a usable drive path
                                             // from the rest of the path.
-                                            file.FileName = drive.Value.Vhdx.ToString() + "*" + restOfPath;
+                                            file.FileName = drive.Value.Vhdx + "*" + restOfPath;
                                         }
                                         else if (drive.Value.VolumeLabel != null && drive.Value.VolumeLabel.Length > 0)
                                         {
-                                            file.FileName = drive.Value.VolumeLabel.ToString() + "*" + restOfPath;
+                                            file.FileName = drive.Value.VolumeLabel + "*" + restOfPath;
                                         }
                                     }
                                 }
